@@ -144,9 +144,10 @@ namespace UnityEngine
         // Wakes, enables or disables each behaviour below this object to match its active state.
         internal void Refresh()
         {
+            bool live = activeInHierarchy;
             foreach (MonoBehaviour behaviour in components.OfType<MonoBehaviour>().ToArray())
             {
-                behaviour.SetLive(activeInHierarchy && !destroyed);
+                behaviour.SetLive(live);
             }
             foreach (Transform child in transform.children.ToArray())
             {
@@ -188,8 +189,7 @@ namespace UnityEngine
             {
                 component.Remove();
             }
-            transform.parentTransform?.children.Remove(transform);
-            transform.parentTransform = null;
+            transform.parent = null;
             destroyed = true;
             All.Remove(this);
         }

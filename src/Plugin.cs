@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using ConnectedDoors;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
@@ -17,7 +16,10 @@ namespace ConnectedDoors
     /// present, because the doors are cloned from Pocket Rooms furniture and registered through
     /// DawnLib.
     /// </summary>
-    [BepInPlugin(ModInfo.GUID, ModInfo.NAME, ModInfo.VERSION)][BepInDependency(ModInfo.PocketRoomLibGuid, BepInDependency.DependencyFlags.HardDependency)][BepInDependency(ModInfo.PocketRoomsGuid, BepInDependency.DependencyFlags.HardDependency)][BepInDependency(ModInfo.DawnLibGuid, BepInDependency.DependencyFlags.HardDependency)]
+    [BepInPlugin(ModInfo.GUID, ModInfo.NAME, ModInfo.VERSION)]
+    [BepInDependency(ModInfo.PocketRoomLibGuid, BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(ModInfo.PocketRoomsGuid, BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(ModInfo.DawnLibGuid, BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal static ManualLogSource? Log;

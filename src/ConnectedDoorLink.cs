@@ -58,7 +58,7 @@ namespace ConnectedDoors
         private bool IsStored()
         {
             // disableObject on AutoParentToShip is read as "in storage".
-            return ship != null && ship!.disableObject;
+            return ship != null && ship.disableObject;
         }
 
         private static void RefreshAll()
@@ -91,24 +91,24 @@ namespace ConnectedDoors
                 return;
             }
 
-            bool connected = partner != null && partner!.teleport != null && partner.teleport!.entrancePoint != null
+            bool connected = partner != null && partner.teleport != null && partner.teleport.entrancePoint != null
                 && teleport.entrancePoint != null && !IsStored();
 
             // When unlinked, the exit points back at this door's own entrance, so any teleport
             // returns the player to where they stand.
-            teleport!.exitPoint = connected ? partner!.teleport!.entrancePoint : teleport.entrancePoint;
+            teleport.exitPoint = connected ? partner!.teleport!.entrancePoint : teleport.entrancePoint;
 
             if (walkTrigger != null)
             {
-                walkTrigger!.enabled = connected;
+                walkTrigger.enabled = connected;
             }
             if (interact != null)
             {
-                interact!.interactable = connected;
+                interact.interactable = connected;
             }
 
             // Logs only on a change of state, because this runs every 15 frames.
-            if (lastConnected == null || lastConnected != connected)
+            if (lastConnected != connected)
             {
                 lastConnected = connected;
                 Plugin.Info(connected

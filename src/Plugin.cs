@@ -108,7 +108,7 @@ namespace ConnectedDoors
             // Found by name through reflection, so renaming the field in Pocket Rooms makes this
             // throw instead of failing quietly.
             FieldInfo? field = pocketRooms.GetType().GetField("unlockList", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            UnlockableItem[]? furniture = (field != null ? field.GetValue(pocketRooms) : null) as UnlockableItem[];
+            UnlockableItem[]? furniture = field?.GetValue(pocketRooms) as UnlockableItem[];
             if (furniture == null || furniture.Length == 0)
             {
                 throw new InvalidOperationException("Pocket Rooms did not provide its furniture list (unsupported Pocket Rooms version?).");
@@ -187,7 +187,7 @@ namespace ConnectedDoors
             inner.hideFlags = HideFlags.HideAndDontSave;
             inner.name = "ConnectedDoor" + index;
 
-            RoomTeleport teleport = FindDoorTeleport(inner);
+            RoomTeleport? teleport = FindDoorTeleport(inner);
             if (teleport == null)
             {
                 throw new InvalidOperationException("The door teleport went missing while cloning.");
@@ -260,7 +260,7 @@ namespace ConnectedDoors
         {
             string name = DoorName(index);
 
-            GameObject? prefab = BuildPrefab(index, source);
+            GameObject prefab = BuildPrefab(index, source);
 
             UnlockableItem entry = new UnlockableItem();
             // Copies every public instance field of the source, so store settings such as size and

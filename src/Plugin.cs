@@ -183,11 +183,11 @@ namespace ConnectedDoors
 
             // The clone is parented to the inactive holder at once, so it never becomes active in
             // the scene.
-            GameObject inner = UnityEngine.Object.Instantiate(source.prefabObject!, holder!.transform);
-            inner.hideFlags = HideFlags.HideAndDontSave;
-            inner.name = "ConnectedDoor" + index;
+            GameObject clone = UnityEngine.Object.Instantiate(source.prefabObject!, holder!.transform);
+            clone.hideFlags = HideFlags.HideAndDontSave;
+            clone.name = "ConnectedDoor" + index;
 
-            RoomTeleport? teleport = FindDoorTeleport(inner);
+            RoomTeleport? teleport = FindDoorTeleport(clone);
             if (teleport == null)
             {
                 throw new InvalidOperationException("The door teleport went missing while cloning.");
@@ -196,7 +196,7 @@ namespace ConnectedDoors
             Transform door = teleport.transform;
             // Climbs from the teleport up to the direct child of the clone root; that child is the
             // door object that gets kept.
-            while (door != null && door.parent != inner.transform)
+            while (door != null && door.parent != clone.transform)
             {
                 door = door.parent;
             }
@@ -205,7 +205,7 @@ namespace ConnectedDoors
                 throw new InvalidOperationException("The door teleport is not inside a door object.");
             }
 
-            PocketRoom? pocketRoomInfo = inner.GetComponent<PocketRoom>();
+            PocketRoom? pocketRoomInfo = clone.GetComponent<PocketRoom>();
             if (pocketRoomInfo != null)
             {
                 // DestroyImmediate is used because the clone has to be stripped before it is
@@ -213,7 +213,7 @@ namespace ConnectedDoors
                 UnityEngine.Object.DestroyImmediate(pocketRoomInfo);
             }
 
-            Transform root = inner.transform;
+            Transform root = clone.transform;
             // Iterates backwards because destroying a child shifts the indices of the ones after
             // it.
             for (int i = root.childCount - 1; i >= 0; i--)
@@ -232,7 +232,7 @@ namespace ConnectedDoors
                 interact.disabledHoverTip = "Nothing on the other side";
             }
 
-            NetworkObject? netObj = inner.GetComponent<NetworkObject>();
+            NetworkObject? netObj = clone.GetComponent<NetworkObject>();
             if (netObj == null)
             {
                 throw new InvalidOperationException("The door prefab has no NetworkObject.");
@@ -241,19 +241,19 @@ namespace ConnectedDoors
             // session compute the same id and network spawns match up.
             SetNetworkObjectHash(netObj, StableHash(ModInfo.DawnNamespace + "/" + DoorName(index)));
 
-            ConnectedDoorLink link = inner.AddComponent<ConnectedDoorLink>();
+            ConnectedDoorLink link = clone.AddComponent<ConnectedDoorLink>();
             link.index = index;
             link.teleport = teleport;
             // Disabling this collider is what stops a player from walking through an unlinked
             // door.
             link.walkTrigger = teleport.GetComponent<Collider>();
             link.interact = interact;
-            link.ship = inner.GetComponent<AutoParentToShip>();
+            link.ship = clone.GetComponent<AutoParentToShip>();
 
-            int behaviours = inner.GetComponentsInChildren<NetworkBehaviour>(true).Length;
-            Info(inner.name + ": " + behaviours + " network behaviours, " + root.childCount + " child object(s) kept.");
+            int behaviours = clone.GetComponentsInChildren<NetworkBehaviour>(true).Length;
+            Info(clone.name + ": " + behaviours + " network behaviours, " + root.childCount + " child object(s) kept.");
 
-            return inner;
+            return clone;
         }
 
         private static DoorEntry CreateDoor(int index, UnlockableItem source)
@@ -262,31 +262,31 @@ namespace ConnectedDoors
 
             GameObject prefab = BuildPrefab(index, source);
 
-            UnlockableItem entry = new UnlockableItem();
+            UnlockableItem item = new UnlockableItem();
             // Copies every public instance field of the source, so store settings such as size and
             // type follow the template before the fields below are overridden.
             foreach (FieldInfo field in typeof(UnlockableItem).GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
-                field.SetValue(entry, field.GetValue(source));
+                field.SetValue(item, field.GetValue(source));
             }
-            entry.unlockableName = name;
-            entry.prefabObject = prefab;
+            item.unlockableName = name;
+            item.prefabObject = prefab;
             // Cleared so the copy does not share the store node of the furniture it was cloned
             // from.
-            SetFieldIfPresent(entry, "shopSelectionNode", null);
+            SetFieldIfPresent(item, "shopSelectionNode", null);
             // Resets the unlock and storage state copied from the template, so each door starts
             // unbought and out of storage.
-            SetFieldIfPresent(entry, "alreadyUnlocked", false);
-            SetFieldIfPresent(entry, "hasBeenUnlockedByPlayer", false);
-            SetFieldIfPresent(entry, "inStorage", false);
-            SetFieldIfPresent(entry, "hasBeenMoved", false);
+            SetFieldIfPresent(item, "alreadyUnlocked", false);
+            SetFieldIfPresent(item, "hasBeenUnlockedByPlayer", false);
+            SetFieldIfPresent(item, "inStorage", false);
+            SetFieldIfPresent(item, "hasBeenMoved", false);
 
             return new DoorEntry
             {
                 Index = index,
                 Name = name,
                 Prefab = prefab,
-                Item = entry
+                Item = item
             };
         }
 
